@@ -53,7 +53,7 @@ namespace I_Base32
             this.Service = service;
             // The writer binds to the send port so outgoing datagrams leave from that source port;
             // a second combo on the same send port fails here with a SocketException.
-            this.SocketWriter = new UdpClient(new IPEndPoint(IPAddress.Any, this.SendPort)) { Client = { SendTimeout = IedNetReceiveTimeoutMs } };
+            this.SocketWriter = new UdpClient(new IPEndPoint(IPAddress.Any, this.SendPort)) { EnableBroadcast = true, Client = { SendTimeout = IedNetReceiveTimeoutMs } };
             // A multicast TTL of 254 lets multicast sends cross many routers instead of the
             // default of one hop.
             this.SocketWriter.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 254);
@@ -107,7 +107,7 @@ namespace I_Base32
                     {
                     }
 
-                    this.SocketWriter = new UdpClient(new IPEndPoint(IPAddress.Any, this.SendPort)) { Client = { SendTimeout = IedNetReceiveTimeoutMs } };
+                    this.SocketWriter = new UdpClient(new IPEndPoint(IPAddress.Any, this.SendPort)) { EnableBroadcast = true, Client = { SendTimeout = IedNetReceiveTimeoutMs } };
                     this.SocketWriter.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 254);
                     // Receive fills this endpoint with the sender address of each datagram.
                     ed = new IPEndPoint(IPAddress.Any, 0);
@@ -230,7 +230,10 @@ namespace I_Base32
 
             this.SocketWriter?.Close();
             this.SocketListener?.Close();
-            this.SocketListenerThread?.Dispose();
+            if (this.SocketListenerThread?.IsCompleted ?? false)
+            {
+                this.SocketListenerThread.Dispose();
+            }
         }
     }
 }

@@ -143,7 +143,7 @@ namespace I_Base32
 
                         if (amountReceived == 0)
                         {
-                            continue;
+                            break; // the client closed its pipe
                         }
 
                         var curMessage = new byte[amountReceived];
@@ -188,6 +188,7 @@ namespace I_Base32
                                         // If opening fails, the reply still goes out with comm id
                                         // 0 so the client learns the port was not granted.
                                         this.Service.WriteTraceEvent(TraceEventType.Error, 1000, "Error opening comm port: " + ex.Message);
+                                        nextComPortId = 0;
                                     }
 
                                     // report back the listeners index and allow them to refer to this port by that index

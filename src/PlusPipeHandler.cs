@@ -73,7 +73,7 @@ namespace I_Base32
 
                     if (amountReceived == 0)
                     {
-                        continue;
+                        break; // the client closed its pipe
                     }
 
                     var curMessage = new byte[amountReceived];

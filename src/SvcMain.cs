@@ -40,7 +40,7 @@ namespace I_Base32
         private SendReceivePair[] SendReceivePairs { get; }
         private IedNetPortCombo[] PortCombos { get; set; }
 
-        public IPAddress[] IPAddresses
+        public IEnumerable<IPAddress> IPAddresses
         {
             get
             {
@@ -48,7 +48,7 @@ namespace I_Base32
             }
         }
 
-        public IPAddress[] BroadcastAddresses
+        public IEnumerable<IPAddress> BroadcastAddresses
         {
             get
             {
@@ -72,6 +72,7 @@ namespace I_Base32
         {
             {
                 InitializeComponent();
+                InitEventLogging();
                 int[] send = Properties.Settings.Default.sendSocketPort.Split(',')
                     .Select(int.Parse)
                     .ToArray();
@@ -186,6 +187,52 @@ namespace I_Base32
             }
         }
 
+        public void RemoveListener(PlusPipeHandler plusPipeHandler)
+        {
+            WriteTraceEvent(
+                TraceEventType.Information,
+                0,
+                $"Dropping Plus Listener {plusPipeHandler.ListenerID}");
+            plusPipeHandler.StopListening();
+            _plusListenerList.TryRemove(plusPipeHandler.ListenerID, out _);
+
+            try
+            {
+                if (plusPipeHandler.Pipe.IsConnected)
+                {
+                    plusPipeHandler.Pipe.Disconnect();
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteTraceEvent(TraceEventType.Error, 0, "Error closing plus pipe: " + ex.Message);
+            }
+        }
+
+        public void StopListeningAndKillSockets()
+        {
+            List<LegacyPipeHandleListener> listenerCopy;
+            lock (_listenerLocker)
+            {
+                listenerCopy = new List<LegacyPipeHandleListener>(_listenerList);
+            }
+
+            listenerCopy.ForEach(RemoveListener);
+            foreach (PlusPipeHandler listener in _plusListenerList.Values)
+            {
+                RemoveListener(listener);
+            }
+
+            lock (_socketWriterLock)
+            {
+                foreach (IedNetPortCombo combo in PortCombos)
+                {
+                    combo.Dispose();
+                }
+                PortCombos = new IedNetPortCombo[0];
+            }
+        }
+
         public void Write(PipeMessages.PipeMessage netMsg, int ignoreListener = -1)
         {
             byte[] sendBuffer = netMsg.BuildMessage();
@@ -286,6 +333,8 @@ namespace I_Base32
             }
         }
 
+        private static readonly bool OnWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
         private static readonly IEnumerable<byte> ValidListenerIds = Enumerable.Range(1, 0xFF).Select(i => (byte)i);
 
         private byte GetNextListenerID()
@@ -320,17 +369,19 @@ namespace I_Base32
 
         protected override void OnStart(string[] args)
         {
-            InitEventLogging();
-
             WriteTraceEvent(TraceEventType.Information, 1, "Service Starting.");
             if (_iedConnectionMutex == null)
             {
-                MutexSecurity mutSec = new MutexSecurity();
-                NTAccount allUsers = ((NTAccount)new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount)));
-                mutSec.AddAccessRule(new MutexAccessRule(allUsers.Value, MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow));
-                using (WindowsIdentity serviceIdentity = WindowsIdentity.GetCurrent())
+                MutexSecurity mutSec = null;
+                if (OnWindows)
                 {
-                    mutSec.AddAccessRule(new MutexAccessRule(serviceIdentity.User, MutexRights.FullControl, AccessControlType.Allow));
+                    mutSec = new MutexSecurity();
+                    NTAccount allUsers = ((NTAccount)new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount)));
+                    mutSec.AddAccessRule(new MutexAccessRule(allUsers.Value, MutexRights.Synchronize | MutexRights.Modify, AccessControlType.Allow));
+                    using (WindowsIdentity serviceIdentity = WindowsIdentity.GetCurrent())
+                    {
+                        mutSec.AddAccessRule(new MutexAccessRule(serviceIdentity.User, MutexRights.FullControl, AccessControlType.Allow));
+                    }
                 }
 
                 _iedConnectionMutex = new Mutex(true, @"Global\IEDConnectionMutex", out bool createdNew, mutSec);
@@ -459,27 +510,31 @@ namespace I_Base32
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = new PipeSecurity();
-                    var allUsers = (NTAccount)new SecurityIdentifier(WellKnownSidType.WorldSid, null)
-                        .Translate(typeof(NTAccount));
-                    pipeSecurity.AddAccessRule(
-                        new PipeAccessRule(
-                            allUsers.Value,
-                            PipeAccessRights.ReadWrite,
-                            AccessControlType.Allow));
-                    using (WindowsIdentity serviceIdentity = WindowsIdentity.GetCurrent())
+                    PipeSecurity pipeSecurity = null;
+                    if (OnWindows)
                     {
+                        pipeSecurity = new PipeSecurity();
+                        var allUsers = (NTAccount)new SecurityIdentifier(WellKnownSidType.WorldSid, null)
+                            .Translate(typeof(NTAccount));
                         pipeSecurity.AddAccessRule(
                             new PipeAccessRule(
-                                serviceIdentity.User,
-                                PipeAccessRights.FullControl,
+                                allUsers.Value,
+                                PipeAccessRights.ReadWrite,
                                 AccessControlType.Allow));
+                        using (WindowsIdentity serviceIdentity = WindowsIdentity.GetCurrent())
+                        {
+                            pipeSecurity.AddAccessRule(
+                                new PipeAccessRule(
+                                    serviceIdentity.User,
+                                    PipeAccessRights.FullControl,
+                                    AccessControlType.Allow));
+                        }
                     }
                     var dataPipe = new NamedPipeServerStream(
                         PlusPipeName,
                         PipeDirection.InOut,// We only need this direction, but the registration message has to come in in the same direction as messages
                         -1,
-                        PipeTransmissionMode.Message,
+                        OnWindows ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous,
                         DataBufferSize,
                         DataBufferSize,
@@ -525,21 +580,25 @@ namespace I_Base32
                         NamedPipeServerStream dataReaderPipe, dataWriterPipe, dataDataPipe;
                         try
                         {
-                            PipeSecurity pipeSecurity = new PipeSecurity();
-                            NTAccount allUsers =
-                                ((NTAccount)new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount)));
-                            pipeSecurity.AddAccessRule(
-                                new PipeAccessRule(
-                                    allUsers.Value,
-                                    PipeAccessRights.ReadWrite,
-                                    AccessControlType.Allow));
-                            using (WindowsIdentity serviceIdentity = WindowsIdentity.GetCurrent())
+                            PipeSecurity pipeSecurity = null;
+                            if (OnWindows)
                             {
+                                pipeSecurity = new PipeSecurity();
+                                NTAccount allUsers =
+                                    ((NTAccount)new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount)));
                                 pipeSecurity.AddAccessRule(
                                     new PipeAccessRule(
-                                        serviceIdentity.User,
-                                        PipeAccessRights.FullControl,
+                                        allUsers.Value,
+                                        PipeAccessRights.ReadWrite,
                                         AccessControlType.Allow));
+                                using (WindowsIdentity serviceIdentity = WindowsIdentity.GetCurrent())
+                                {
+                                    pipeSecurity.AddAccessRule(
+                                        new PipeAccessRule(
+                                            serviceIdentity.User,
+                                            PipeAccessRights.FullControl,
+                                            AccessControlType.Allow));
+                                }
                             }
 
                             dataReaderPipe = new NamedPipeServerStream(
@@ -625,6 +684,7 @@ namespace I_Base32
 
         protected override void OnStop()
         {
+            StopListeningAndKillSockets();
             _operationCanceller.Cancel();
             _iedConnectionMutex?.Close();
             _iedConnectionMutex?.Dispose();

@@ -1,0 +1,113 @@
+namespace I_Base32.Tests
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Net;
+    using System.Text;
+    using System.Threading;
+
+    using I_Base32.PipeMessages;
+    using Xunit;
+
+    [Collection("service")]
+    public class PipeProtocolTests
+    {
+        [Fact]
+        public void ServesBothProtocols_AndDropsALegacyClientThatCloses()
+        {
+            // Clients of earlier tests are dropped first, so no lower id is freed meanwhile.
+            Thread.Sleep(500);
+            int listenerId, dropped;
+            using (var legacy = new LegacyClient())
+            using (var plus = new PlusClient())
+            {
+                listenerId = legacy.ListenerId;
+                dropped = ServiceFixture.EventCount(0, $"Dropping Listener {listenerId}");
+                Assert.True(plus.Registration.Incoming);
+                Assert.True(plus.Registration.Register);
+                Assert.NotEqual(listenerId, plus.Registration.RegistrationID);
+            }
+
+            Assert.True(ServiceFixture.WaitFor(() => ServiceFixture.EventCount(0, $"Dropping Listener {listenerId}") > dropped));
+            using (var next = new LegacyClient())
+            {
+                Assert.Equal(listenerId, next.ListenerId);
+            }
+        }
+
+        [Fact]
+        public void LegacyClient_RegistersAndIsAnswered()
+        {
+            using (var client = new LegacyClient())
+            {
+                Assert.InRange(client.ListenerId, 1, 255);
+
+                client.Send(ServiceFixture.Message(2));
+                Assert.Equal(ExpectedVersion(), client.Up.NextRaw());
+
+                client.Send(ServiceFixture.Message(6));
+                var expectedIp = IpProvider.GetIpInfos().Select(a => a.Address).FirstOrDefault() ?? IPAddress.Loopback;
+                Assert.Equal(expectedIp, client.Up.Next<GetIpAddressPipeMessage>().IP);
+
+                client.Send(ServiceFixture.Message(5, 0x78, 0x56, 0x34, 0x12));
+                Assert.Equal(0x12345678, client.Up.Next<GetMessageNumberPipeMessage>().MessageNumber);
+
+                client.Send(ServiceFixture.Message(8, 0x07, 0x00));
+                Thread.Sleep(200);
+                AssertDebugTextIsFlushed(client.Send);
+
+                // The listener is still there after requests that have no reply.
+                Assert.Equal(client.ListenerId, client.Register());
+            }
+        }
+
+        [Fact]
+        public void PlusClient_RegistersAndIsAnswered()
+        {
+            using (var client = new PlusClient())
+            {
+                client.Send(ServiceFixture.Message(1, 1, 0, 0, 0, 0));
+                var reply = client.Reader.Next<RegisterClientPipeMessage>();
+                Assert.False(reply.Incoming);
+                Assert.Equal(client.Registration.RegistrationID, reply.RegistrationID);
+
+                client.Send(ServiceFixture.Message(2));
+                Assert.Equal(ExpectedVersion(), client.Reader.NextRaw());
+
+                AssertDebugTextIsFlushed(client.Send);
+            }
+        }
+
+        [Fact]
+        public void MalformedRequest_EndsThatClientsListener()
+        {
+            using (var legacy = new LegacyClient())
+            using (var plus = new PlusClient())
+            {
+                legacy.Send(new byte[] { 0x7F, 0, 0 });
+                Assert.True(ServiceFixture.WaitFor(() => legacy.Up.Closed));
+
+                plus.Send(new byte[] { 2, 1, 0 });
+                Thread.Sleep(200);
+                plus.Send(ServiceFixture.Message(2));
+                Assert.Null(plus.Reader.NextRaw(1000));
+            }
+        }
+
+        private static byte[] ExpectedVersion()
+        {
+            var version = typeof(SvcMain).Assembly.GetName().Version;
+            return ServiceFixture.Message(
+                2,
+                new[] { version.Major, version.Minor, version.Build, version.Revision }.SelectMany(v => BitConverter.GetBytes((ushort)v)).ToArray());
+        }
+
+        private static void AssertDebugTextIsFlushed(Action<byte[]> send)
+        {
+            var text = "debug text " + Guid.NewGuid();
+            send(ServiceFixture.Message(7, Encoding.UTF8.GetBytes(text)));
+            Assert.True(ServiceFixture.WaitFor(() => File.Exists(DebugPipeMessage.DebugFile) && File.ReadAllText(DebugPipeMessage.DebugFile).Contains(text)));
+        }
+    }
+}
