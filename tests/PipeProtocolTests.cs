@@ -14,25 +14,30 @@ namespace I_Base32.Tests
     public class PipeProtocolTests
     {
         [Fact]
-        public void ServesBothProtocols_AndDropsALegacyClientThatCloses()
+        public void ServesBothProtocols_AndDropsClientsThatClose()
         {
             // Clients of earlier tests are dropped first, so no lower id is freed meanwhile.
             Thread.Sleep(500);
-            int listenerId, dropped;
+            int listenerId, plusId, dropped, plusDropped;
             using (var legacy = new LegacyClient())
             using (var plus = new PlusClient())
             {
                 listenerId = legacy.ListenerId;
+                plusId = plus.Registration.RegistrationID;
                 dropped = ServiceFixture.EventCount(0, $"Dropping Listener {listenerId}");
+                plusDropped = ServiceFixture.EventCount(107, $"Plus Pipe listener finished. Listener ID {plusId}");
                 Assert.True(plus.Registration.Incoming);
                 Assert.True(plus.Registration.Register);
-                Assert.NotEqual(listenerId, plus.Registration.RegistrationID);
+                Assert.NotEqual(listenerId, plusId);
             }
 
             Assert.True(ServiceFixture.WaitFor(() => ServiceFixture.EventCount(0, $"Dropping Listener {listenerId}") > dropped));
+            Assert.True(ServiceFixture.WaitFor(() => ServiceFixture.EventCount(107, $"Plus Pipe listener finished. Listener ID {plusId}") > plusDropped));
             using (var next = new LegacyClient())
+            using (var nextPlus = new PlusClient())
             {
                 Assert.Equal(listenerId, next.ListenerId);
+                Assert.Equal(plusId, nextPlus.Registration.RegistrationID);
             }
         }
 
