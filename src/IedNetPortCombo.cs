@@ -172,6 +172,10 @@ namespace I_Base32
                 Thread.Sleep(TimeSpan.FromSeconds(1));
             }
 
+            // Sockets opened after Dispose closed the previous ones are closed here.
+            this.SocketWriter?.Close();
+            this.SocketListener?.Close();
+
             // Reaching this point without cancellation is unexpected and is logged as an error;
             // after cancellation it is a normal stop.
             if (!this.Canceller.IsCancellationRequested && !this.LocalCanceller.IsCancellationRequested)

@@ -28,7 +28,7 @@ namespace I_Base32
     /// </remarks>
     public class LegacyPipeHandleListener
     {
-        private const int BufferSize = 8192;
+        private const int BufferSize = PipeMessage.HeaderSize + ushort.MaxValue;
 
         private readonly object _idLock = new object();
 
@@ -134,8 +134,8 @@ namespace I_Base32
                     var serverBuffer = new byte[BufferSize];
                     while (!this.ServiceCanceller.IsCancellationRequested && !this.ListenerCanceller.IsCancellationRequested)
                     {
-                        // Each Read is one message; there is no reassembly of partial reads.
-                        var amountReceived = this.InPipe.Read(serverBuffer, 0, BufferSize);
+                        // Each message is read whole by its size field, however the client's writes split or join them.
+                        var amountReceived = PipeMessage.ReadMessage(this.InPipe, serverBuffer);
                         if (!this.InPipe.IsConnected)
                         {
                             break;

@@ -26,7 +26,7 @@ namespace I_Base32
     /// </remarks>
     public class PlusPipeHandler
     {
-        private const int BufferSize = 8192;
+        private const int BufferSize = PipeMessage.HeaderSize + ushort.MaxValue;
 
         #region Constructors
 
@@ -61,11 +61,10 @@ namespace I_Base32
             try
             {
                 var serverBuffer = new byte[BufferSize];
-                // A single Read is treated as one whole message, so a message split across reads,
-                // or two messages in one read, is parsed wrongly.
-                while (this.Pipe.IsConnected)
+                // Each message is read whole by its size field, however the client's writes split or join them.
+                while (this.Pipe.IsConnected && !this.ServiceCanceller.IsCancellationRequested && !this.ListenerCanceller.IsCancellationRequested)
                 {
-                    var amountReceived = this.Pipe.Read(serverBuffer, 0, BufferSize);
+                    var amountReceived = PipeMessage.ReadMessage(this.Pipe, serverBuffer);
                     if (!this.Pipe.IsConnected)
                     {
                         break;

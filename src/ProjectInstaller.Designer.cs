@@ -44,6 +44,7 @@ namespace I_Base32
             stopService.StartInfo.Arguments = "stop " + svcIEDNetInstaller.ServiceName;
             stopService.Start();
             stopService.WaitForExit();
+            stopService.Dispose();
         }
 
         private void svcIEDNetInstaller_AfterInstall(object sender, System.Configuration.Install.InstallEventArgs e)

@@ -542,8 +542,12 @@ namespace I_Base32
                     dataPipe.WaitForConnection();
                     if (dataPipe.IsConnected)
                     {
-                        var newListener = new PlusPipeHandler(this, _operationCanceller, GetNextListenerID(), dataPipe);
-                        _plusListenerList.TryAdd(newListener.ListenerID, newListener);
+                        PlusPipeHandler newListener;
+                        lock (_listenerLocker)
+                        {
+                            newListener = new PlusPipeHandler(this, _operationCanceller, GetNextListenerID(), dataPipe);
+                            _plusListenerList.TryAdd(newListener.ListenerID, newListener);
+                        }
                         newListener.PipeListenerTask.Start();
 
                         byte[] regMsgBuffer = new byte[8];
@@ -573,11 +577,11 @@ namespace I_Base32
         {
             while (!_operationCanceller.IsCancellationRequested)
             {
+                NamedPipeServerStream dataReaderPipe = null, dataWriterPipe = null, dataDataPipe = null;
                 try
                 {
                     if (_iedConnectionMutex.WaitOne(TimeSpan.FromSeconds(10)))
                     {
-                        NamedPipeServerStream dataReaderPipe, dataWriterPipe, dataDataPipe;
                         try
                         {
                             PipeSecurity pipeSecurity = null;
@@ -678,6 +682,9 @@ namespace I_Base32
                 catch (Exception ex)
                 {
                     WriteTraceEvent(TraceEventType.Error, 400, "Error: " + ex.Message);
+                    dataReaderPipe?.Close();
+                    dataWriterPipe?.Close();
+                    dataDataPipe?.Close();
                 }
             }
         }

@@ -58,8 +58,9 @@ namespace I_Base32.Tests
                 client.Send(ServiceFixture.Message(5, 0x78, 0x56, 0x34, 0x12));
                 Assert.Equal(0x12345678, client.Up.Next<GetMessageNumberPipeMessage>().MessageNumber);
 
-                client.Send(ServiceFixture.Message(8, 0x07, 0x00));
-                Thread.Sleep(200);
+                // Two messages in one write are both taken.
+                client.Send(ServiceFixture.Message(8, 0x07, 0x00).Concat(ServiceFixture.Message(2)).ToArray());
+                Assert.Equal(ExpectedVersion(), client.Up.NextRaw());
                 AssertDebugTextIsFlushed(client.Send);
 
                 // The listener is still there after requests that have no reply.
@@ -77,7 +78,8 @@ namespace I_Base32.Tests
                 Assert.False(reply.Incoming);
                 Assert.Equal(client.Registration.RegistrationID, reply.RegistrationID);
 
-                client.Send(ServiceFixture.Message(2));
+                client.Send(ServiceFixture.Message(2).Concat(ServiceFixture.Message(2)).ToArray());
+                Assert.Equal(ExpectedVersion(), client.Reader.NextRaw());
                 Assert.Equal(ExpectedVersion(), client.Reader.NextRaw());
 
                 AssertDebugTextIsFlushed(client.Send);
@@ -93,7 +95,7 @@ namespace I_Base32.Tests
                 legacy.Send(new byte[] { 0x7F, 0, 0 });
                 Assert.True(ServiceFixture.WaitFor(() => legacy.Up.Closed));
 
-                plus.Send(new byte[] { 2, 1, 0 });
+                plus.Send(new byte[] { 0x7F, 0, 0 });
                 Thread.Sleep(200);
                 plus.Send(ServiceFixture.Message(2));
                 Assert.Null(plus.Reader.NextRaw(1000));
@@ -110,9 +112,17 @@ namespace I_Base32.Tests
 
         private static void AssertDebugTextIsFlushed(Action<byte[]> send)
         {
-            var text = "debug text " + Guid.NewGuid();
+            // Longer than one 8 KB read.
+            var text = "debug text " + Guid.NewGuid() + new string('.', 9000);
             send(ServiceFixture.Message(7, Encoding.UTF8.GetBytes(text)));
-            Assert.True(ServiceFixture.WaitFor(() => File.Exists(DebugPipeMessage.DebugFile) && File.ReadAllText(DebugPipeMessage.DebugFile).Contains(text)));
+            // The file is read with write sharing, so the service's append is never refused meanwhile.
+            Assert.True(ServiceFixture.WaitFor(() =>
+            {
+                using (var reader = new StreamReader(new FileStream(DebugPipeMessage.DebugFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return reader.ReadToEnd().Contains(text);
+                }
+            }));
         }
     }
 }

@@ -1,6 +1,7 @@
 namespace I_Base32.PipeMessages
 {
     using System;
+    using System.IO;
 
     /// <summary>
     /// A message on the pipes, framed as
@@ -71,6 +72,31 @@ namespace I_Base32.PipeMessages
                 case 11: return new CommPayloadPipeMessage(bytes);
                 default: throw new MalformedPipeMessageException("Unknown pipe message type " + (bytes[0] & ~IncomingFlag));
             }
+        }
+
+        /// <summary>
+        /// Reads one whole message, as its size field gives it, into <paramref name="buffer"/>, which must
+        /// hold <see cref="HeaderSize"/> + 65535 bytes, and returns its length; 0 when the stream ends first.
+        /// </summary>
+        public static int ReadMessage(Stream stream, byte[] buffer)
+        {
+            var length = HeaderSize;
+            for (var read = 0; read < length;)
+            {
+                var amountRead = stream.Read(buffer, read, length - read);
+                if (amountRead == 0)
+                {
+                    return 0;
+                }
+
+                read += amountRead;
+                if (read == HeaderSize)
+                {
+                    length += buffer[1] | (buffer[2] << 8);
+                }
+            }
+
+            return length;
         }
 
         public byte[] BuildMessage()
