@@ -119,37 +119,15 @@ namespace I_Base32.Tests
             return Assert.IsType<T>(PipeMessage.InstantiatePipeMessage(message));
         }
 
-        private static bool ReadAll(Stream stream, byte[] buffer, int offset)
-        {
-            while (offset < buffer.Length)
-            {
-                var amountRead = stream.Read(buffer, offset, buffer.Length - offset);
-                if (amountRead == 0)
-                {
-                    return false;
-                }
-
-                offset += amountRead;
-            }
-
-            return true;
-        }
-
         private void Read(Stream stream)
         {
             try
             {
-                var header = new byte[PipeMessage.HeaderSize];
-                while (ReadAll(stream, header, 0))
+                var buffer = new byte[PipeMessage.HeaderSize + ushort.MaxValue];
+                int length;
+                while ((length = PipeMessage.ReadMessage(stream, buffer)) > 0)
                 {
-                    var message = new byte[PipeMessage.HeaderSize + (header[1] | (header[2] << 8))];
-                    header.CopyTo(message, 0);
-                    if (!ReadAll(stream, message, PipeMessage.HeaderSize))
-                    {
-                        break;
-                    }
-
-                    this._messages.Add(message);
+                    this._messages.Add(buffer.Take(length).ToArray());
                 }
             }
             catch (IOException)
