@@ -25,7 +25,7 @@ namespace I_Base32
 
         void RemoveListener(LegacyPipeHandleListener listener);
 
-        void SetPipeHandleListener(LegacyPipeHandleListener plph);
+        void SetPipeHandleListener(LegacyPipeHandleListener pipeHandleListener);
 
         void WriteTraceEvent(TraceEventType traceEventType, int number, string message);
 

@@ -18,10 +18,10 @@ namespace I_Base32
     public class IedNetPortCombo : IDisposable
     {
         /// <summary>
-        /// Used as the send timeout of the writer socket, not as a receive timeout; the listener
-        /// socket uses its own 10 second receive timeout.
+        /// The send timeout of the writer socket; the listener socket uses its own 10 second
+        /// receive timeout.
         /// </summary>
-        private const int IedNetReceiveTimeoutMs = 60000;
+        private const int IedNetSendTimeoutMs = 60000;
 
         private CancellationTokenSource LocalCanceller { get; }
 
@@ -53,7 +53,7 @@ namespace I_Base32
             this.Service = service;
             // The writer binds to the send port so outgoing datagrams leave from that source port;
             // a second combo on the same send port fails here with a SocketException.
-            this.SocketWriter = new UdpClient(new IPEndPoint(IPAddress.Any, this.SendPort)) { EnableBroadcast = true, Client = { SendTimeout = IedNetReceiveTimeoutMs } };
+            this.SocketWriter = new UdpClient(new IPEndPoint(IPAddress.Any, this.SendPort)) { EnableBroadcast = true, Client = { SendTimeout = IedNetSendTimeoutMs } };
             // A multicast TTL of 254 lets multicast sends cross many routers instead of the
             // default of one hop.
             this.SocketWriter.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 254);
@@ -72,7 +72,7 @@ namespace I_Base32
             while (!this.Canceller.IsCancellationRequested && !this.LocalCanceller.IsCancellationRequested)
             {
                 this.WriteTraceEvent(TraceEventType.Information, 3, "Opening sockets.");
-                IPEndPoint ed = null;
+                IPEndPoint remoteEndPoint = null;
                 try
                 {
                     // Binding before any IPv4 Ethernet or wireless address is up would fail, so
@@ -107,17 +107,17 @@ namespace I_Base32
                     {
                     }
 
-                    this.SocketWriter = new UdpClient(new IPEndPoint(IPAddress.Any, this.SendPort)) { EnableBroadcast = true, Client = { SendTimeout = IedNetReceiveTimeoutMs } };
+                    this.SocketWriter = new UdpClient(new IPEndPoint(IPAddress.Any, this.SendPort)) { EnableBroadcast = true, Client = { SendTimeout = IedNetSendTimeoutMs } };
                     this.SocketWriter.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 254);
                     // Receive fills this endpoint with the sender address of each datagram.
-                    ed = new IPEndPoint(IPAddress.Any, 0);
+                    remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
                     this.WriteTraceEvent(TraceEventType.Information, 4, "Sockets opened.");
                     while (!this.Canceller.IsCancellationRequested && !this.LocalCanceller.IsCancellationRequested)
                     {
                         try
                         {
-                            byte[] message = this.SocketListener.Receive(ref ed);
-                            var fromIp = ed.Address;
+                            byte[] message = this.SocketListener.Receive(ref remoteEndPoint);
+                            var fromIp = remoteEndPoint.Address;
                             try
                             {
                                 var nm = new NetworkSendPipeMessage(fromIp, message) { Incoming = true };

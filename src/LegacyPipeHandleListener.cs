@@ -37,7 +37,7 @@ namespace I_Base32
         /// <summary>
         /// Ids run 1 to 255, so 0 can serve as the "none free" result of FirstOrDefault below.
         /// </summary>
-        private static readonly IEnumerable<byte> ValidListenerIds = Enumerable.Range(1, 255).Select(i => (byte)i).ToList();
+        private static readonly IEnumerable<byte> ValidRegistrationIds = Enumerable.Range(1, 255).Select(i => (byte)i).ToList();
 
         private List<ushort> ObjectRegistrations { get; }
 
@@ -87,7 +87,7 @@ namespace I_Base32
             {
                 // Lock only guards allocation; the caller adds the id to RegistrationIDs outside
                 // the lock, so two callers could get the same id.
-                var id = ValidListenerIds.FirstOrDefault(r => !this.HasRegistrationID(r));
+                var id = ValidRegistrationIds.FirstOrDefault(r => !this.HasRegistrationID(r));
                 if (id == 0)
                 {
                     throw new InvalidOperationException("Listener list full.  Could not return a new listener");

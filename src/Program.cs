@@ -11,7 +11,7 @@ namespace I_Base32
         /// </summary>
         private static void Main(string[] args)
         {
-            args = args.Select(A => A.ToLower()).ToArray();
+            args = args.Select(arg => arg.ToLower()).ToArray();
 
             if ((args.Contains("console")) ||
                 (args.Contains("-console")) ||

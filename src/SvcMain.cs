@@ -73,14 +73,14 @@ namespace I_Base32
             {
                 InitializeComponent();
                 InitEventLogging();
-                int[] send = Properties.Settings.Default.sendSocketPort.Split(',')
+                int[] sendPorts = Properties.Settings.Default.sendSocketPort.Split(',')
                     .Select(int.Parse)
                     .ToArray();
 
                 int[] receivePorts = Properties.Settings.Default.recvSocketPort.Split(',')
                     .Select(int.Parse)
                     .ToArray();
-                if (send.Length != receivePorts.Length)
+                if (sendPorts.Length != receivePorts.Length)
                 {
                     WriteTraceEvent(
                         TraceEventType.Critical,
@@ -89,7 +89,7 @@ namespace I_Base32
                     throw new InvalidOperationException("Send/Receive Port Configuration Invalid");
                 }
 
-                SendReceivePairs = send.Select((t, i) => new SendReceivePair(t, receivePorts[i])).ToArray();
+                SendReceivePairs = sendPorts.Select((t, i) => new SendReceivePair(t, receivePorts[i])).ToArray();
             }
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
             NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
@@ -448,7 +448,7 @@ namespace I_Base32
                         "Writing message up the pipe to listener ID " + listener.ListenerID);
                     if (Properties.Settings.Default.SynchronousPipeWriting)
                     {
-                        Timer foobar = new Timer((o) =>
+                        Timer writeTimeout = new Timer((o) =>
                           {
                               WriteTraceEvent(
                                   TraceEventType.Error,
@@ -457,11 +457,11 @@ namespace I_Base32
                               listener.DataPipe.Close();
                               return;
                           });
-                        foobar.Change(2000, -1);
+                        writeTimeout.Change(2000, -1);
                         listener.DataPipe.Write(sendBuffer, 0, length);
                         listener.DataPipe.Flush();
-                        foobar.Change(Timeout.Infinite, Timeout.Infinite);
-                        foobar.Dispose();
+                        writeTimeout.Change(Timeout.Infinite, Timeout.Infinite);
+                        writeTimeout.Dispose();
                     }
                     else
                     {
