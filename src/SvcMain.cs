@@ -457,7 +457,7 @@ namespace I_Base32
                               listener.DataPipe.Close();
                               return;
                           });
-                        writeTimeout.Change(2000, -1);
+                        writeTimeout.Change(2000, Timeout.Infinite);
                         listener.DataPipe.Write(sendBuffer, 0, length);
                         listener.DataPipe.Flush();
                         writeTimeout.Change(Timeout.Infinite, Timeout.Infinite);
@@ -533,7 +533,7 @@ namespace I_Base32
                     var dataPipe = new NamedPipeServerStream(
                         PlusPipeName,
                         PipeDirection.InOut,// We only need this direction, but the registration message has to come in in the same direction as messages
-                        -1,
+                        NamedPipeServerStream.MaxAllowedServerInstances,
                         OnWindows ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous,
                         DataBufferSize,
@@ -558,8 +558,7 @@ namespace I_Base32
                             RegistrationID = newListener.ListenerID,
                         };
 
-                        var regMsgSendBuffer = regMsg.BuildMessage();
-                        newListener.WriteToClient(regMsgSendBuffer);
+                        newListener.WriteToClient(regMsg.BuildMessage());
                         newListener.PipeListenerTask.ContinueWith(
                             (a) => _plusListenerList.TryRemove(newListener.ListenerID, out newListener));
                     }
@@ -608,7 +607,7 @@ namespace I_Base32
                             dataReaderPipe = new NamedPipeServerStream(
                                 InPipeName,
                                 PipeDirection.In,
-                                -1,
+                                NamedPipeServerStream.MaxAllowedServerInstances,
                                 PipeTransmissionMode.Byte,
                                 PipeOptions.WriteThrough,
                                 BufferSize,
@@ -617,7 +616,7 @@ namespace I_Base32
                             dataWriterPipe = new NamedPipeServerStream(
                                 OutPipeName,
                                 PipeDirection.Out,
-                                -1,
+                                NamedPipeServerStream.MaxAllowedServerInstances,
                                 PipeTransmissionMode.Byte,
                                 PipeOptions.WriteThrough,
                                 BufferSize,
@@ -626,7 +625,7 @@ namespace I_Base32
                             dataDataPipe = new NamedPipeServerStream(
                                 DataPipeName,
                                 PipeDirection.Out,
-                                -1,
+                                NamedPipeServerStream.MaxAllowedServerInstances,
                                 PipeTransmissionMode.Byte,
                                 PipeOptions.None,
                                 DataBufferSize,
