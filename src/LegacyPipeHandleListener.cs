@@ -28,7 +28,7 @@ namespace I_Base32
     /// </remarks>
     public class LegacyPipeHandleListener
     {
-        private const int BufferSize = PipeMessage.HeaderSize + ushort.MaxValue;
+        private const int BufferSize = PipeMessage.MaxMessageSize;
 
         private readonly object _idLock = new object();
 

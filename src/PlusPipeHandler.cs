@@ -26,7 +26,7 @@ namespace I_Base32
     /// </remarks>
     public class PlusPipeHandler
     {
-        private const int BufferSize = PipeMessage.HeaderSize + ushort.MaxValue;
+        private const int BufferSize = PipeMessage.MaxMessageSize;
 
         #region Constructors
 

@@ -123,7 +123,7 @@ namespace I_Base32.Tests
         {
             try
             {
-                var buffer = new byte[PipeMessage.HeaderSize + ushort.MaxValue];
+                var buffer = new byte[PipeMessage.MaxMessageSize];
                 int length;
                 while ((length = PipeMessage.ReadMessage(stream, buffer)) > 0)
                 {

@@ -13,6 +13,11 @@ namespace I_Base32.PipeMessages
     {
         public const int HeaderSize = 3;
 
+        /// <summary>
+        /// The longest message: a header and the largest payload its size field can give.
+        /// </summary>
+        public const int MaxMessageSize = HeaderSize + ushort.MaxValue;
+
         private const int IncomingFlag = 0x80;
 
         protected PipeMessage()
@@ -76,7 +81,7 @@ namespace I_Base32.PipeMessages
 
         /// <summary>
         /// Reads one whole message, as its size field gives it, into <paramref name="buffer"/>, which must
-        /// hold <see cref="HeaderSize"/> + 65535 bytes, and returns its length; 0 when the stream ends first.
+        /// hold <see cref="MaxMessageSize"/> bytes, and returns its length; 0 when the stream ends first.
         /// </summary>
         public static int ReadMessage(Stream stream, byte[] buffer)
         {
